@@ -52,6 +52,20 @@ internal static partial class AsyncEnumerable
         );
     }
 
+    public static IAsyncEnumerable<(T, TInner)> Join<T, TInner, TKey>(
+        this IAsyncEnumerable<T> source,
+        IAsyncEnumerable<TInner> inner,
+        Func<T, CancellationToken, ValueTask<TKey>> outerKeySelector,
+        Func<TInner, CancellationToken, ValueTask<TKey>> innerKeySelector)
+    {
+        return source.Join(
+            inner,
+            outerKeySelector,
+            innerKeySelector,
+            (outerItem, innerItem, _) => new ValueTask<(T, TInner)>((outerItem, innerItem))
+        );
+    }
+
     public static IAsyncEnumerable<T> WhereAsync<T>(
         this IAsyncEnumerable<T> source,
         Func<T, bool> predicate)
@@ -59,12 +73,20 @@ internal static partial class AsyncEnumerable
         return source.WhereAsync((item, _) => new ValueTask<bool>(predicate(item)));
     }
 
-    public static ValueTask<bool> AnyAsync<T>(
+    public static IAsyncEnumerable<T> WhereAsync<T>(
         this IAsyncEnumerable<T> source,
-        Func<T, bool> predicate,
-        CancellationToken cancellationToken = default)
+        Func<T, CancellationToken, ValueTask<bool>> predicate)
     {
-        return source.AnyAsync((item, _) => new ValueTask<bool>(predicate(item)), cancellationToken);
+        return Core();
+
+        async IAsyncEnumerable<T> Core([EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await foreach (var item in source.ConfigureAwait(false).WithCancellation(cancellationToken))
+            {
+                if (await predicate(item, cancellationToken).ConfigureAwait(false))
+                    yield return item;
+            }
+        }
     }
 
     public static ValueTask<bool> AllAsync<T>(
@@ -75,12 +97,38 @@ internal static partial class AsyncEnumerable
         return source.AllAsync((item, _) => new ValueTask<bool>(predicate(item)), cancellationToken);
     }
 
-    public static ValueTask<int> CountAsync<T>(
+    /// <summary>
+    /// Returns at the first match without reading further items; an empty source gives false.
+    /// </summary>
+    public static async ValueTask<bool> AnyAsync<T>(
         this IAsyncEnumerable<T> source,
-        Func<T, bool> predicate,
+        Func<T, CancellationToken, ValueTask<bool>> predicate,
         CancellationToken cancellationToken = default)
     {
-        return source.CountAsync((item, _) => new ValueTask<bool>(predicate(item)), cancellationToken);
+        await foreach (var item in source.ConfigureAwait(false).WithCancellation(cancellationToken))
+        {
+            if (await predicate(item, cancellationToken).ConfigureAwait(false))
+                return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Returns at the first item that fails the predicate; an empty source gives true.
+    /// </summary>
+    public static async ValueTask<bool> AllAsync<T>(
+        this IAsyncEnumerable<T> source,
+        Func<T, CancellationToken, ValueTask<bool>> predicate,
+        CancellationToken cancellationToken = default)
+    {
+        await foreach (var item in source.ConfigureAwait(false).WithCancellation(cancellationToken))
+        {
+            if (!await predicate(item, cancellationToken).ConfigureAwait(false))
+                return false;
+        }
+
+        return true;
     }
 
     /// <summary>
@@ -102,12 +150,36 @@ internal static partial class AsyncEnumerable
         );
     }
 
+    public static async ValueTask<TResult> AggregateAsync<T, TAccumulate, TResult>(
+        this IAsyncEnumerable<T> source,
+        TAccumulate seed,
+        Func<TAccumulate, T, CancellationToken, ValueTask<TAccumulate>> func,
+        Func<TAccumulate, CancellationToken, ValueTask<TResult>> resultSelector,
+        CancellationToken cancellationToken = default)
+    {
+        // Each step is awaited before the next item is read, so func sees the items in source
+        // order.
+        var accumulate = seed;
+        await foreach (var item in source.ConfigureAwait(false).WithCancellation(cancellationToken))
+            accumulate = await func(accumulate, item, cancellationToken).ConfigureAwait(false);
+
+        return await resultSelector(accumulate, cancellationToken).ConfigureAwait(false);
+    }
+
     public static ValueTask<IOrderedEnumerable<T>> OrderByAsync<T, TKey>(
         this IEnumerable<T> source,
         Func<T, TKey> keySelector,
         CancellationToken cancellationToken = default)
     {
         return source.OrderByAsync((item, _) => new ValueTask<TKey>(keySelector(item)), cancellationToken);
+    }
+
+    public static ValueTask<IOrderedEnumerable<T>> OrderByAsync<T, TKey>(
+        this IEnumerable<T> source,
+        Func<T, CancellationToken, ValueTask<TKey>> keySelector,
+        CancellationToken cancellationToken = default)
+    {
+        return source.OrderByAsync(keySelector, Comparer<TKey>.Default, cancellationToken);
     }
 
     /// <summary>
@@ -160,6 +232,14 @@ internal static partial class AsyncEnumerable
         CancellationToken cancellationToken = default)
     {
         return source.OrderByDescendingAsync((item, _) => new ValueTask<TKey>(keySelector(item)), cancellationToken);
+    }
+
+    public static ValueTask<IOrderedEnumerable<T>> OrderByDescendingAsync<T, TKey>(
+        this IEnumerable<T> source,
+        Func<T, CancellationToken, ValueTask<TKey>> keySelector,
+        CancellationToken cancellationToken = default)
+    {
+        return source.OrderByDescendingAsync(keySelector, Comparer<TKey>.Default, cancellationToken);
     }
 
     public static ValueTask<IOrderedEnumerable<T>> OrderByDescendingAsync<T, TKey>(

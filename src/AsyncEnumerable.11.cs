@@ -54,6 +54,77 @@ internal static partial class AsyncEnumerable
         }
     }
 
+    public static IAsyncEnumerable<TResult> Select<T, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, TResult> selector)
+    {
+        return source.SelectAsync(new PlainSelectorAdapter<T, TResult> { selector = selector }.Invoke);
+    }
+
+    /// <summary>
+    /// Pairs each item with its position, counting from 0 afresh for every enumeration.
+    /// </summary>
+    private static async IAsyncEnumerable<(int Index, T Item)> Index<T>(
+        IAsyncEnumerable<T> source,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var index = 0;
+        await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
+            yield return (index++, item);
+    }
+
+    public static IAsyncEnumerable<TResult> SelectMany<T, TCollection, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, IEnumerable<TCollection>> collectionSelector,
+        Func<T, TCollection, TResult> resultSelector)
+    {
+        return new SyncCollectionSelectMany<T, TCollection, TResult>
+        {
+            source = source,
+            collectionSelector = new PlainSelectorAdapter<T, IEnumerable<TCollection>> { selector = collectionSelector }.Invoke,
+            resultSelector = (item, collectionItem, _) => new ValueTask<TResult>(resultSelector(item, collectionItem)),
+        }.Enumerate();
+    }
+
+    public static IAsyncEnumerable<TResult> SelectMany<T, TCollection, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, int, IEnumerable<TCollection>> collectionSelector,
+        Func<T, TCollection, TResult> resultSelector)
+    {
+        return new SyncCollectionSelectMany<T, TCollection, TResult>
+        {
+            source = source,
+            collectionSelector = new IndexedSelectorAdapter<T, IEnumerable<TCollection>> { selector = collectionSelector }.Invoke,
+            resultSelector = (item, collectionItem, _) => new ValueTask<TResult>(resultSelector(item, collectionItem)),
+        }.Enumerate();
+    }
+
+    public static IAsyncEnumerable<TResult> SelectMany<T, TCollection, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, CancellationToken, ValueTask<IEnumerable<TCollection>>> collectionSelector,
+        Func<T, TCollection, CancellationToken, ValueTask<TResult>> resultSelector)
+    {
+        return new SyncCollectionSelectMany<T, TCollection, TResult>
+        {
+            source = source,
+            collectionSelector = new CancellableSelectorAdapter<T, IEnumerable<TCollection>> { selector = collectionSelector }.Invoke,
+            resultSelector = resultSelector,
+        }.Enumerate();
+    }
+
+    public static IAsyncEnumerable<TResult> SelectMany<T, TCollection, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, int, IAsyncEnumerable<TCollection>> collectionSelector,
+        Func<T, TCollection, TResult> resultSelector)
+    {
+        return new AsyncCollectionSelectMany<T, TCollection, TResult>
+        {
+            source = source,
+            collectionSelector = collectionSelector,
+            resultSelector = (item, collectionItem, _) => new ValueTask<TResult>(resultSelector(item, collectionItem)),
+        }.Enumerate();
+    }
+
     private sealed class SyncCollectionSelectMany<T, TCollection, TResult>
     {
         public IAsyncEnumerable<T> source;

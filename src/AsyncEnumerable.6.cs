@@ -12,8 +12,7 @@ using System.Threading.Tasks;
 
 namespace System.Linq;
 
-[ExcludeFromCodeCoverage]
-internal static class AsyncEnumerable
+internal static partial class AsyncEnumerable
 {
     /// <summary>
     /// Awaits the predicate once per item, in source order, and adds one for each true result.
@@ -150,5 +149,34 @@ internal static class AsyncEnumerable
             }
         }
         return maxObj;
+    }
+
+    /// <summary>
+    /// Buffers every item, in source order, into a new list.
+    /// </summary>
+    public static async ValueTask<List<T>> ToListAsync<T>(
+        this IAsyncEnumerable<T> source,
+        CancellationToken cancellationToken = default)
+    {
+        MemberPolyfills_Net60_ArgumentNullException.ThrowIfNull(source);
+        var list = new List<T>();
+        await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
+            list.Add(item);
+        return list;
+    }
+
+    /// <summary>
+    /// Buffers every item into a new set that uses the comparer, so repeats are kept once.
+    /// </summary>
+    public static async ValueTask<HashSet<T>> ToHashSetAsync<T>(
+        this IAsyncEnumerable<T> source,
+        IEqualityComparer<T>? comparer = null,
+        CancellationToken cancellationToken = default)
+    {
+        MemberPolyfills_Net60_ArgumentNullException.ThrowIfNull(source);
+        var set = new HashSet<T>(comparer);
+        await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
+            set.Add(item);
+        return set;
     }
 }

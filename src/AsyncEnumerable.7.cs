@@ -8,8 +8,44 @@ using System.Threading.Tasks;
 
 namespace System.Linq;
 
+// An async stream whose items come out sorted; OrderBy and OrderByDescending return it.
+internal interface IOrderedAsyncEnumerable<out T> : IAsyncEnumerable<T>
+{
+}
+
 internal static partial class AsyncEnumerable
 {
+    public static IOrderedAsyncEnumerable<T> OrderBy<T, TKey>(
+        this IAsyncEnumerable<T> source,
+        Func<T, CancellationToken, ValueTask<TKey>> keySelector,
+        IComparer<TKey>? comparer = null)
+    {
+        return new OrderedAsyncEnumerable<T>(
+            source,
+            (items, cancellationToken) => items.OrderByAsync(keySelector, comparer ?? Comparer<TKey>.Default, cancellationToken)
+        );
+    }
+
+    public static IOrderedAsyncEnumerable<T> OrderByDescending<T, TKey>(
+        this IAsyncEnumerable<T> source,
+        Func<T, CancellationToken, ValueTask<TKey>> keySelector,
+        IComparer<TKey>? comparer = null)
+    {
+        return new OrderedAsyncEnumerable<T>(
+            source,
+            (items, cancellationToken) => items.OrderByDescendingAsync(keySelector, comparer ?? Comparer<TKey>.Default, cancellationToken)
+        );
+    }
+
+    // Holds the stream and the sort that the enumerating part below runs over the buffered items.
+    private sealed partial class OrderedAsyncEnumerable<T>(
+        IAsyncEnumerable<T> source,
+        Func<IEnumerable<T>, CancellationToken, ValueTask<IOrderedEnumerable<T>>> sort
+    )
+    {
+        private readonly Func<IEnumerable<T>, CancellationToken, ValueTask<IOrderedEnumerable<T>>> _sort = sort;
+    }
+
     private sealed partial class OrderedAsyncEnumerable<T> : IOrderedAsyncEnumerable<T>
     {
         public async IAsyncEnumerator<T> GetAsyncEnumerator(CancellationToken cancellationToken = new CancellationToken())

@@ -11,8 +11,7 @@ using System.Threading.Tasks;
 
 namespace System.Linq
 {
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    internal static class AsyncEnumerable
+    internal static partial class AsyncEnumerable
     {
         /// <summary>
         /// Wraps the source so the given token applies to it; because of EnumeratorCancellation, a

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace System.Linq;
 
 [ExcludeFromCodeCoverage]
-internal static class AsyncEnumerable
+internal static partial class AsyncEnumerable
 {
     public static IAsyncEnumerable<TResult> Cast<TResult>(
         this IAsyncEnumerable<object> source
