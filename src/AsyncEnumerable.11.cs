@@ -62,15 +62,11 @@ internal static partial class AsyncEnumerable
     }
 
     /// <summary>
-    /// Pairs each item with its position, counting from 0 afresh for every enumeration.
+    /// Pairs each item with its position; SelectAsync counts from 0 afresh for every enumeration.
     /// </summary>
-    private static async IAsyncEnumerable<(int Index, T Item)> Index<T>(
-        IAsyncEnumerable<T> source,
-        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    private static IAsyncEnumerable<(int Index, T Item)> Index<T>(IAsyncEnumerable<T> source)
     {
-        var index = 0;
-        await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
-            yield return (index++, item);
+        return source.SelectAsync((item, index, _) => new ValueTask<(int Index, T Item)>((index, item)));
     }
 
     public static IAsyncEnumerable<TResult> SelectMany<T, TCollection, TResult>(
