@@ -219,10 +219,11 @@ internal static partial class AsyncEnumerable
                 keys.Add(await keySelector(item, cancellationToken).ConfigureAwait(false));
 
             var index = 0;
-            // This relies on OrderBy asking for each item's key once, in source order. For
+            // This relies on OrderBy asking for each item's key once, in source order, on every
+            // enumeration; the index wraps so each enumeration starts again at keys[0]. For
             // example, items a, b, c with keys 3, 1, 2 get keys[0], keys[1] and keys[2] in turn,
             // and the sorted result is b, c, a.
-            return items.OrderBy(_ => keys[index++], comparer);
+            return items.OrderBy(_ => keys[index++ % keys.Count], comparer);
         }
     }
 
@@ -263,7 +264,7 @@ internal static partial class AsyncEnumerable
 
             var index = 0;
             // With items a, b, c and keys 3, 1, 2, the descending order is a, c, b.
-            return items.OrderByDescending(_ => keys[index++], comparer);
+            return items.OrderByDescending(_ => keys[index++ % keys.Count], comparer);
         }
     }
 

@@ -147,6 +147,12 @@ public class OperatorTests
         Assert.Equal(new[] { "a", "c", "b" }, await items.OrderByDescendingAsync(s => keys[s]));
         Assert.Equal(new[] { "a", "c", "b" }, await items.OrderByDescendingAsync((s, _) => Done(keys[s])));
         Assert.Equal(new[] { "a", "c", "b" }, await items.OrderByAsync(s => keys[s], Comparer<int>.Create((x, y) => y.CompareTo(x))));
+
+        // The sorted result can be enumerated more than once.
+        var ascending = await items.OrderByAsync(s => keys[s]);
+        var descending = await items.OrderByDescendingAsync(s => keys[s]);
+        Assert.Equal(new[] { "b", "c", "a", "b", "c", "a" }, ascending.Concat(ascending));
+        Assert.Equal(new[] { "a", "c", "b", "a", "c", "b" }, descending.Concat(descending));
     }
 
     [Fact]
