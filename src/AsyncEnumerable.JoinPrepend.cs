@@ -21,29 +21,28 @@ internal static partial class AsyncEnumerable
 
         async IAsyncEnumerable<TResult> JoinCore([EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
-            List<(TKey RemoteKey, TInner Element)> innerItems = new List<(TKey, TInner)>();
+            List<(TKey Key, TInner Element)> innerItems = new List<(TKey, TInner)>();
             // The whole inner stream is read and keyed before the first source item is requested,
             // so an endless inner stream yields nothing.
             await foreach (var innerItem in inner.WithCancellation(cancellationToken).ConfigureAwait(false))
             {
-                TKey val = await innerKeySelector(innerItem, cancellationToken).ConfigureAwait(false);
-                innerItems.Add((val, innerItem));
+                TKey innerKey = await innerKeySelector(innerItem, cancellationToken).ConfigureAwait(false);
+                innerItems.Add((innerKey, innerItem));
             }
 
-            ILookup<TKey, TInner> innerItemLookups;
             // The lookup keeps each key's inner items in arrival order, so one source item's
             // results follow the inner stream's order, and a key with no match gives an empty
             // group.
-            innerItemLookups = innerItems.ToLookup(((TKey RemoteKey, TInner Element) item) => item.RemoteKey, ((TKey RemoteKey, TInner Element) item) => item.Element, comparer);
+            ILookup<TKey, TInner> innerLookup = innerItems.ToLookup(item => item.Key, item => item.Element, comparer);
 
             await foreach (var sourceItem in source.WithCancellation(cancellationToken).ConfigureAwait(false))
             {
-                TKey val2 = await outerKeySelector(sourceItem, cancellationToken).ConfigureAwait(false);
+                TKey outerKey = await outerKeySelector(sourceItem, cancellationToken).ConfigureAwait(false);
                 // A null outer key yields nothing, even when inner items had null keys.
-                if (val2 == null)
+                if (outerKey == null)
                     continue;
 
-                foreach (var matchingItem in innerItemLookups[val2])
+                foreach (var matchingItem in innerLookup[outerKey])
                 {
                     yield return await resultSelector(sourceItem, matchingItem, cancellationToken).ConfigureAwait(false);
                 }
