@@ -106,10 +106,8 @@ internal static partial class AsyncEnumerable
         CancellationToken cancellationToken = default)
     {
         // Every element matches this predicate, so the total is the length of the sequence.
-        var count = await source.CountAsync(_ => true, cancellationToken)
+        return await source.CountAsync(_ => true, cancellationToken)
             .ConfigureAwait(false);
-
-        return count;
     }
 
     public static async ValueTask<int> CountAsync<T>(
@@ -119,9 +117,8 @@ internal static partial class AsyncEnumerable
     {
         // The synchronous result is wrapped in a completed ValueTask, and the token argument is
         // ignored.
-        var count = await source.CountAsync((item, _) => new ValueTask<bool>(predicate(item)), cancellationToken)
+        return await source.CountAsync((item, _) => new ValueTask<bool>(predicate(item)), cancellationToken)
             .ConfigureAwait(false);
-        return count;
     }
 
     public static async ValueTask<int> CountAsync<T>(

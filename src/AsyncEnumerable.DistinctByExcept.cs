@@ -30,8 +30,7 @@ internal static partial class AsyncEnumerable
             {
                 T item = enumerator.Current;
                 TKey key = await keySelector(item, cancellationToken).ConfigureAwait(false);
-                bool add = keySet.Add(key);
-                if (add)
+                if (keySet.Add(key))
                 {
                     yield return item;
                 }
@@ -55,8 +54,7 @@ internal static partial class AsyncEnumerable
                 TKey key = await keySelector(item, cancellationToken).ConfigureAwait(false);
                 // Add also records each yielded key, so repeats within the source are dropped too;
                 // e.g. second {1} and source keys 1,2,2 yield one item.
-                bool add = keySet.Add(key);
-                if (add)
+                if (keySet.Add(key))
                 {
                     yield return item;
                 }

@@ -6,7 +6,6 @@
  * overloads adapt their delegates and forward to the asynchronous-predicate version.
  */
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -48,7 +48,7 @@ internal static partial class AsyncEnumerable
 
     private sealed partial class OrderedAsyncEnumerable<T> : IOrderedAsyncEnumerable<T>
     {
-        public async IAsyncEnumerator<T> GetAsyncEnumerator(CancellationToken cancellationToken = new CancellationToken())
+        public async IAsyncEnumerator<T> GetAsyncEnumerator(CancellationToken cancellationToken = default)
         {
             var items = await ToListAsync(source, cancellationToken).ConfigureAwait(false);
             // Ordering starts only after the source is fully buffered, so no item is yielded
@@ -57,10 +57,7 @@ internal static partial class AsyncEnumerable
 
             using var sortedSourceEnumerator = sortedSource.GetEnumerator();
             while (sortedSourceEnumerator.MoveNext())
-            {
-                var item = sortedSourceEnumerator.Current;
-                yield return item;
-            }
+                yield return sortedSourceEnumerator.Current;
         }
     }
 }
