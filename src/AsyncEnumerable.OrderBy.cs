@@ -37,17 +37,13 @@ internal static partial class AsyncEnumerable
         );
     }
 
-    // Holds the stream and the sort that the enumerating part below runs over the buffered items.
-    private sealed partial class OrderedAsyncEnumerable<T>(
+    private sealed class OrderedAsyncEnumerable<T>(
         IAsyncEnumerable<T> source,
         Func<IEnumerable<T>, CancellationToken, ValueTask<IOrderedEnumerable<T>>> sort
-    )
+    ) : IOrderedAsyncEnumerable<T>
     {
         private readonly Func<IEnumerable<T>, CancellationToken, ValueTask<IOrderedEnumerable<T>>> _sort = sort;
-    }
 
-    private sealed partial class OrderedAsyncEnumerable<T> : IOrderedAsyncEnumerable<T>
-    {
         public async IAsyncEnumerator<T> GetAsyncEnumerator(CancellationToken cancellationToken = default)
         {
             var items = await ToListAsync(source, cancellationToken).ConfigureAwait(false);
